@@ -1,0 +1,11 @@
+namespace LarderApp.MAUI.UI.ViewModel;
+
+public enum StapleFilterOption
+{
+    /// <summary>
+    /// No staple filter applied.
+    /// </summary>
+    All,
+    StaplesOnly,
+    NonStaplesOnly
+}
