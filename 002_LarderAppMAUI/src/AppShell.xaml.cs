@@ -16,6 +16,8 @@ namespace LarderApp.MAUI
             Routing.RegisterRoute("RecipeEdit", typeof(RecipeEditPage));
             Routing.RegisterRoute("RecipeDetail", typeof(RecipeDetailPage));
             Routing.RegisterRoute("ManageEntities", typeof(ManageEntitiesPage));
+            Routing.RegisterRoute("SyncTest", typeof(SyncTestPage));
+            Routing.RegisterRoute("DatabaseInspector", typeof(DatabaseInspectorPage));
 
             var services = IPlatformApplication.Current!.Services;
 

@@ -101,16 +101,16 @@ namespace LarderApp.MAUI.Data
                 switch (entry.State)
                 {
                     case Microsoft.EntityFrameworkCore.EntityState.Added:
-                        entry.Entity.SyncStatus = SyncStatus.PendingInsert;
+                        entry.Entity.SyncStatus = SyncStatus.PendingCreate;
                         entry.Entity.LastModifiedUtc = DateTime.UtcNow;
                         break;
 
                     case Microsoft.EntityFrameworkCore.EntityState.Modified:
                         // A change to SyncStatus or LastModifiedUtc alone is not a user edit. A
-                        // row still PendingInsert stays so, because the server has never seen it.
-                        // For example, renaming a PendingInsert item leaves its status as is.
+                        // row still PendingCreate stays so, because the server has never seen it.
+                        // For example, renaming a PendingCreate item leaves its status as is.
                         if (entry.Properties.Any(p => p.IsModified && p.Metadata.Name != nameof(ISyncableEntity.SyncStatus) && p.Metadata.Name != nameof(ISyncableEntity.LastModifiedUtc))
-                            && entry.Entity.SyncStatus != SyncStatus.PendingInsert)
+                            && entry.Entity.SyncStatus != SyncStatus.PendingCreate)
                         {
                             entry.Entity.SyncStatus = SyncStatus.PendingUpdate;
                             entry.Entity.LastModifiedUtc = DateTime.UtcNow;
@@ -121,10 +121,10 @@ namespace LarderApp.MAUI.Data
                         // Keep the row and mark it PendingDelete instead of removing it,
                         // unless it was never pushed or is already marked for deletion.
                         if (entry.Entity.SyncStatus != SyncStatus.PendingDelete
-                            && entry.Entity.SyncStatus != SyncStatus.PendingInsert)
+                            && entry.Entity.SyncStatus != SyncStatus.PendingCreate)
                         {
                             // Turning the delete into an update keeps the row, so the delete can
-                            // still be uploaded. A PendingInsert row is really removed, since the
+                            // still be uploaded. A PendingCreate row is really removed, since the
                             // server never had it.
                             entry.State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                             entry.Entity.SyncStatus = SyncStatus.PendingDelete;

@@ -25,14 +25,14 @@ public class CategoryService : ICategoryService
         var categories = await _repository.GetAllForUserAsync(userId);
         // Rows marked Deleted are filtered here, after loading, so the repository may still return
         // them.
-        return categories.Where(c => c.SyncStatus != SyncStatus.Deleted);
+        return categories.Where(c => c.SyncStatus != SyncStatus.PendingDelete);
     }
 
     public async Task<Category?> GetByIdAsync(Guid id, Guid userId)
     {
         var category = await _repository.GetByIdAsync(id, userId);
         // A deleted category is reported as null, the same as one that does not exist.
-        return category is null || category.SyncStatus == SyncStatus.Deleted ? null : category;
+        return category is null || category.SyncStatus == SyncStatus.PendingDelete ? null : category;
     }
 
     public async Task AddAsync(Category category)

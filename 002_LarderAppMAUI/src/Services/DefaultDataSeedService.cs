@@ -15,13 +15,13 @@ public class DefaultDataSeedService
 
     private static readonly ExampleItem[] ExampleItems =
     {
-        new("Eggs", "Dairy", 12, UoM.Piece, true),
-        new("Milk", "Dairy", 1, UoM.Litre, false),
-        new("Onion", "Produce", 3, UoM.Piece, true),
-        new("Garlic", "Produce", 1, UoM.Piece, true),
-        new("Chicken Breast", "Meat", 2, UoM.Kilogram, false),
-        new("Olive Oil", "Pantry", 1, UoM.Millilitre, true),
-        new("Salt", "Pantry", 1, UoM.Kilogram, true),
+        new("Eggs", "Dairy", 12, UoM.EA, true),
+        new("Milk", "Dairy", 1, UoM.L, false),
+        new("Onion", "Produce", 3, UoM.EA, true),
+        new("Garlic", "Produce", 1, UoM.EA, true),
+        new("Chicken Breast", "Meat", 2, UoM.kg, false),
+        new("Olive Oil", "Pantry", 1, UoM.mL, true),
+        new("Salt", "Pantry", 1, UoM.kg, true),
     };
 
     private static readonly ExampleRecipe[] ExampleRecipes =
@@ -29,8 +29,8 @@ public class DefaultDataSeedService
         new("Scrambled Eggs", "Breakfast", 2,
             new ExampleIngredient[]
             {
-                new("Eggs", 3, UoM.Piece, true),
-                new("Milk", 2, UoM.Tablespoon, false),
+                new("Eggs", 3, UoM.EA, true),
+                new("Milk", 2, UoM.tbsp, false),
             },
             new[]
             {
@@ -41,10 +41,10 @@ public class DefaultDataSeedService
         new("Garlic Butter Chicken", "Dinner", 4,
             new ExampleIngredient[]
             {
-                new("Chicken Breast", 2, UoM.Kilogram, true),
-                new("Garlic", 2, UoM.Piece, false),
-                new("Olive Oil", 2, UoM.Tablespoon, false),
-                new("Salt", 1, UoM.Teaspoon, false),
+                new("Chicken Breast", 2, UoM.kg, true),
+                new("Garlic", 2, UoM.EA, false),
+                new("Olive Oil", 2, UoM.tbsp, false),
+                new("Salt", 1, UoM.tsp, false),
             },
             new[]
             {

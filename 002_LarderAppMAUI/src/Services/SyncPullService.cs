@@ -158,7 +158,7 @@ public class SyncPullService
                 // New on the server: insert.
                 await insert(entity);
             }
-            else if (local.SyncStatus == LarderApp.Core.Models.SyncStatus.Saved
+            else if (local.SyncStatus == LarderApp.Core.Models.SyncStatus.Synced
                      && lastModifiedOf(entity) > local.LastModifiedUtc)
             {
                 // LWW: server is newer than our last-saved local copy. Overwrite.
@@ -171,7 +171,7 @@ public class SyncPullService
         // here.
         foreach (var (id, snapshot) in localSnapshot)
         {
-            if (snapshot.SyncStatus == LarderApp.Core.Models.SyncStatus.Saved && !pulledIds.Contains(id))
+            if (snapshot.SyncStatus == LarderApp.Core.Models.SyncStatus.Synced && !pulledIds.Contains(id))
             {
                 // Deleted remotely: remove the Saved row locally.
                 await deleteLocal(id);

@@ -2,15 +2,6 @@ namespace LarderApp.MAUI.Sync;
 
 // Outcome of a single push to the server.
 
-public enum SyncPushOutcome
-{
-    Success,
-    Conflict,
-    TransientFailure,
-    ClientRejected,
-    AuthRequired,
-}
-
 /// <summary>
 /// Only Outcome is required; the timestamp and Detail default to null.
 /// </summary>

@@ -1,6 +1,3 @@
-using LarderApp.Core.Models.Categories;
-using LarderApp.Core.Models.Tags;
-
 namespace LarderApp.MAUI.Services.Interfaces;
 
 /// <summary>

@@ -8,13 +8,6 @@ using LarderApp.MAUI.Services.Interfaces;
 
 namespace LarderApp.MAUI.UI.ViewModel;
 
-public enum RecipeEditTab
-{
-    Recipe,
-    Ingredients,
-    Steps
-}
-
 [QueryProperty(nameof(RecipeId), "id")]
 public partial class RecipeDetailViewModel : ObservableObject
 {
@@ -141,8 +134,8 @@ public partial class RecipeDetailViewModel : ObservableObject
             // The quantity is formatted with the invariant culture, so 1.5 always shows as "1.5"
             // whatever the device locale.
             IngredientRows.Add(new RecipeIngredientDetailRow(
-                Name: entry.InventoryItem?.Name ?? "(ingredient no longer in inventory)",
-                Amount: $"{entry.Ingredient.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture)} {entry.Ingredient.UnitOfMeasure}",
+                IngredientName: entry.InventoryItem?.Name ?? "(ingredient no longer in inventory)",
+                AmountDisplay: $"{entry.Ingredient.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture)} {entry.Ingredient.UnitOfMeasure}",
                 IsAvailable: entry.Status == IngredientAvailabilityStatus.Available,
                 Status: entry.Status,
                 IsUnitMismatch: entry.IsUnitMismatch));

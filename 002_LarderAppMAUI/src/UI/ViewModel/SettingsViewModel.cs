@@ -82,6 +82,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task GoToSyncTestAsync()
     {
+        await Shell.Current.GoToAsync("SyncTest");
     }
 
     [RelayCommand]

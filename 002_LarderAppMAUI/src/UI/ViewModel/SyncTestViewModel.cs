@@ -204,7 +204,7 @@ public partial class SyncTestViewModel : ObservableObject
                 CategoryId = _category.Id,
                 Name = $"Test Item {Guid.NewGuid():N}"[..20],
                 Quantity = 1,
-                UnitOfMeasure = Core.Models.UoM.Grams,
+                UnitOfMeasure = Core.Models.UoM.g,
                 DateAdded = DateTime.UtcNow,
             };
             await _inventoryItemService.AddAsync(_inventoryItem);
@@ -233,7 +233,7 @@ public partial class SyncTestViewModel : ObservableObject
                         Id = Guid.NewGuid(),
                         InventoryItemId = _inventoryItem.Id,
                         Quantity = 1,
-                        UnitOfMeasure = Core.Models.UoM.Grams,
+                        UnitOfMeasure = Core.Models.UoM.g,
                     }
                 ],
                 Steps =
