@@ -67,7 +67,7 @@ public class SyncPullService
 
         // Order matters: categories and recipe types must exist locally before the rows that
         // reference them are inserted.
-        await MergeAsync(
+        await MergeAsync<Category>(
             "/api/categories",
             userId.Value,
             _categoryRepository.GetSyncSnapshotAsync,
@@ -77,7 +77,7 @@ public class SyncPullService
             c => c.Id,
             c => c.LastModifiedUtc);
 
-        await MergeAsync(
+        await MergeAsync<RecipeType>(
             "/api/recipe-types",
             userId.Value,
             _recipeTypeRepository.GetSyncSnapshotAsync,
@@ -88,7 +88,7 @@ public class SyncPullService
             rt => rt.LastModifiedUtc);
 
         // InventoryItems reference Category via CategoryId; pull categories first.
-        await MergeAsync(
+        await MergeAsync<InventoryItem>(
             "/api/inventory-items",
             userId.Value,
             _inventoryItemRepository.GetSyncSnapshotAsync,
@@ -99,7 +99,7 @@ public class SyncPullService
             i => i.LastModifiedUtc);
 
         // Recipes reference RecipeType via TypeId; pull recipe types first.
-        await MergeAsync(
+        await MergeAsync<Recipe>(
             "/api/recipes",
             userId.Value,
             _recipeRepository.GetSyncSnapshotAsync,

@@ -76,6 +76,25 @@ public class RecipeTypeRepository : IRecipeTypeRepository, IRecipeTypePullReposi
         await context.SaveChangesAsync();
     }
 
+    public async Task MarkSyncedAsync(Guid id, DateTime serverLastModifiedUtc)
+    {
+        await using var context = await _contextFactory.CreateDbContextAsync();
+        await context.RecipeTypes
+            .Where(rt => rt.Id == id)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(rt => rt.SyncStatus, SyncStatus.Synced)
+                .SetProperty(rt => rt.LastModifiedUtc, serverLastModifiedUtc));
+    }
+
+    public async Task MarkConflictAsync(Guid id)
+    {
+        await using var context = await _contextFactory.CreateDbContextAsync();
+        await context.RecipeTypes
+            .Where(rt => rt.Id == id)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(rt => rt.SyncStatus, SyncStatus.Conflict));
+    }
+
     /// <summary>
     /// Keyed by Id so the pull merge can look up each local row's sync state and timestamp without
     /// loading whole entities.

@@ -48,7 +48,7 @@ public partial class FlyoutHeaderViewModel : ObservableObject
 
         // The reload runs on the main thread because LoadAsync sets properties that bound UI
         // observes.
-        WeakReferenceMessenger.Default.Register<UserSignedInMessage>(this, async (recipient, _) =>
+        WeakReferenceMessenger.Default.Register<FlyoutHeaderViewModel, UserSignedInMessage>(this, async (recipient, _) =>
         {
             await MainThread.InvokeOnMainThreadAsync(recipient.LoadAsync);
         });

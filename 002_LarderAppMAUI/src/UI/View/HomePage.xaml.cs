@@ -1,0 +1,24 @@
+using LarderApp.MAUI.UI.ViewModel;
+using Microsoft.Maui.Controls;
+
+namespace LarderApp.MAUI.UI.View;
+
+public partial class HomePage : ContentPage
+{
+    private readonly HomeViewModel _viewModel;
+
+    public HomePage(HomeViewModel viewModel)
+    {
+        InitializeComponent();
+        BindingContext = _viewModel = viewModel;
+    }
+
+    /// <summary>
+    /// Reloads on every appearance, so returning from another page shows fresh data.
+    /// </summary>
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await _viewModel.LoadCommand.ExecuteAsync(null);
+    }
+}
