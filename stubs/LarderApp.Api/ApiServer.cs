@@ -13,6 +13,8 @@ public static class ApiServer
         var app = WebApplication.CreateBuilder(args).Build();
 
         var gate = new object();
+        // Rows are kept as the app wrote them (its property names, enums as strings); the body binding reads names
+        // case-insensitively, so row["UserId"] finds "userId" too.
         var rows = Resources.ToDictionary(r => r, _ => new Dictionary<Guid, JsonObject>());
         var verifiers = new Dictionary<string, string>();                        // state -> PKCE code verifier
         var users = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase); // email -> user id

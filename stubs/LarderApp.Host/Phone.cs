@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using LarderApp.MAUI;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
-using Microsoft.Maui.Storage;
 
 namespace LarderApp.Host;
 
@@ -92,7 +91,7 @@ public sealed class Phone : IDisposable
         _context = new MauiContext(services);
         var platform = new Platform.PlatformApplication(services);
         IPlatformApplication.Current = platform;
-        services.GetService<IDispatcher>();
+        services.GetService<IDispatcher>(); // the app's dispatcher is made here, on the main thread
         var app = services.GetRequiredService<IApplication>();
         platform.Application = app;
         app.Handler = new Platform.HostHandler(_context);
@@ -127,14 +126,19 @@ public sealed class Phone : IDisposable
         switch (verb)
         {
             case "tap":
-                Find(t => t.Kind == "tap" && t.Text == rest.Trim(), input)("");
+                // "tap TEXT" taps the first element showing TEXT; "tap N TEXT" the Nth of them (say, a list's second "+").
+                var (nth, text) = (1, rest.Trim());
+                if (!_targets.Any(t => t.Kind == "tap" && t.Text == text) && text.IndexOf(' ') is var gap and > 0
+                    && int.TryParse(text[..gap], out var n) && n > 0)
+                    (nth, text) = (n, text[(gap + 1)..]);
+                Find(t => t.Kind == "tap" && t.Text == text, input, nth)("");
                 break;
             case "type" or "pick":
                 var (number, value) = rest.IndexOf(' ') is var s and > 0 ? (rest[..s], rest[(s + 1)..]) : (rest, "");
                 Find(t => t.Kind == verb && t.Text == number, input)(value);
                 break;
-            case "check":
-                Find(t => t.Kind == "check" && t.Text == rest.Trim(), input)("");
+            case "check" or "swipe":
+                Find(t => t.Kind == verb && t.Text == rest.Trim(), input)("");
                 break;
             case "back":
                 await BackAsync();
@@ -149,12 +153,13 @@ public sealed class Phone : IDisposable
             case "quit":
                 break;
             default:
-                throw new ArgumentException($"unknown input '{input}': tap TEXT | type N TEXT | pick N CHOICE | check N | back | resume | quit");
+                throw new ArgumentException(
+                    $"unknown input '{input}': tap [N] TEXT | type N TEXT | pick N CHOICE | check N | swipe left|right|down | back | resume | quit");
         }
     }
 
-    Action<string> Find(Func<Target, bool> match, string input)
-        => _targets.FirstOrDefault(match)?.Act
+    Action<string> Find(Func<Target, bool> match, string input, int nth = 1)
+        => _targets.Where(match).ElementAtOrDefault(nth - 1)?.Act
            ?? throw new ArgumentException($"nothing on the screen for '{input}':\n{Screen}");
 
     async Task BackAsync()

@@ -1,5 +1,6 @@
 // Stand-in for the phone: starts the app, prints its screen, then runs one input line at a time from
-// standard input (tap TEXT | type N TEXT | pick N CHOICE | check N | back | resume | quit) and prints the screen after each.
+// standard input (tap [N] TEXT | type N TEXT | pick N CHOICE | check N | swipe left|right|down | back | resume | quit) and
+// prints the screen after each.
 using LarderApp.Host;
 
 using var phone = Phone.Start();
@@ -10,7 +11,7 @@ while (Console.ReadLine() is { } line && line.Trim() != "quit")
     {
         Console.WriteLine(phone.Send(line));
     }
-    catch (Exception e) when (e is ArgumentException or InvalidOperationException)
+    catch (Exception e)
     {
         Console.WriteLine($"! {e.Message}");
     }

@@ -3,18 +3,18 @@
 //   popup: TYPE                an open popup (shown as a modal page) instead of a page line
 //   alert: TITLE | sheet: TITLE | prompt: TITLE
 //                              a pending dialog, shown alone (above the page): its message as "label: ", its buttons as "button: "
-//   label: TEXT                a label (tap TEXT works when it, or a parent, has a TapGestureRecognizer or is a selectable item)
-//   button: TEXT               a button; "button: TEXT (disabled)" when it can't be tapped
+//   label: TEXT                a label ("tap TEXT" works when it, or a parent, has a TapGestureRecognizer or is a selectable item)
+//   button: TEXT               a button (an image button: its description or image file); "button: TEXT (disabled)" when it can't be tapped
 //   entry N [PLACEHOLDER]: TEXT, editor N [..]: TEXT, search N [..]: TEXT
 //                              text fields, numbered together for "type N TEXT" ([..] only when there is a placeholder)
 //   picker N [TITLE]: CHOICE   numbered for "pick N CHOICE"
 //   check N: [x] | [ ]         a check box or switch; "check N: (x) TEXT" | "( ) TEXT" a radio button; numbered for "check N"
-//   toolbar: TEXT, swipe: TEXT toolbar items and swipe items (tap TEXT)
 //   tab: TITLE                 the sections of the shell's current item, when it has more than one ("tab: TITLE *" = current)
 //   --- flyout                 a Shell's flyout follows: its header's lines, then "flyout: TITLE" per item ("*" = current)
 // A Shell's title view (Shell.TitleView) comes right after the page line. Each item of a CollectionView or CarouselView
 // (a carousel shows its current item only) is drawn from its template, its lines indented two more spaces, the first
 // of them marked "- "; a group header's first line is marked "# ". An empty collection shows its EmptyView.
+// "tap N TEXT" taps the Nth element showing TEXT; "swipe left|right" moves a CarouselView; "swipe down" pulls a RefreshView.
 using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -71,14 +71,13 @@ sealed class ScreenWriter(Phone phone)
                 Tap($"tab: {section.Title}{(section == item.CurrentItem ? " *" : "")}", section.Title, () => item.CurrentItem = section);
         }
         Line("--- flyout");
-        View(shell.FlyoutHeader as View);
-        foreach (var flyoutItem in shell.Items.Where(Microsoft.Maui.Controls.Shell.GetFlyoutItemIsVisible))
+        var flyout = (IShellController)shell;
+        View(flyout.FlyoutHeader);
+        foreach (var entry in flyout.GenerateFlyoutGrouping().SelectMany(group => group))
         {
-            Tap($"flyout: {flyoutItem.Title}{(flyoutItem == item ? " *" : "")}", flyoutItem.Title, () =>
-            {
-                if (flyoutItem is IMenuItemController menu) menu.Activate();
-                else shell.CurrentItem = flyoutItem;
-            });
+            var title = entry is MenuItem menuItem ? menuItem.Text : ((BaseShellItem)entry).Title;
+            var current = entry == item || entry == item?.CurrentItem || entry == item?.CurrentItem?.CurrentItem;
+            Tap($"flyout: {title}{(current ? " *" : "")}", title, () => flyout.OnFlyoutItemSelected(entry));
         }
     }
 
@@ -98,8 +97,6 @@ sealed class ScreenWriter(Phone phone)
 
     void Body(Page page)
     {
-        foreach (var toolbarItem in page.ToolbarItems)
-            Tap($"toolbar: {toolbarItem.Text}", toolbarItem.Text, ((IMenuItemController)toolbarItem).Activate);
         switch (page)
         {
             case ContentPage content:
@@ -122,18 +119,21 @@ sealed class ScreenWriter(Phone phone)
                 if (TapAction(label) is { } tap) Tap($"label: {text}", text, tap);
                 else Line($"label: {text}");
                 break;
-            case Button button:
-                if (button.IsEnabled) Tap($"button: {button.Text}", button.Text, ((IButton)button).Clicked);
-                else Line($"button: {button.Text} (disabled)");
+            case Button or ImageButton:
+                var caption = element is Button b ? b.Text
+                    : SemanticProperties.GetDescription(element) ?? (((ImageButton)element).Source as FileImageSource)?.File;
+                if (((VisualElement)element).IsEnabled) Tap($"button: {caption}", caption!, ((IButton)element).Clicked);
+                else Line($"button: {caption} (disabled)");
                 break;
             case InputView input:
                 Field(input is Editor ? "editor" : input is SearchBar ? "search" : "entry", input.Placeholder, input.Text, v => input.Text = v);
                 break;
             case Picker picker:
                 var choice = picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : "";
-                Input("pick", ++_pickers, $"picker {_pickers}{Hint(picker.Title)}: {choice}", v =>
+                var number = ++_pickers;
+                Input("pick", number, $"picker {number}{Hint(picker.Title)}: {choice}", v =>
                     picker.SelectedIndex = picker.Items.IndexOf(v) is var i and >= 0 ? i
-                        : throw new ArgumentException($"picker {_pickers} has no '{v}': {string.Join(", ", picker.Items)}"));
+                        : throw new ArgumentException($"picker {number} has no '{v}': {string.Join(", ", picker.Items)}"));
                 break;
             case CheckBox box:
                 Input("check", ++_checks, $"check {_checks}: [{(box.IsChecked ? "x" : " ")}]", _ => box.IsChecked = !box.IsChecked);
@@ -147,10 +147,9 @@ sealed class ScreenWriter(Phone phone)
             case ItemsView items:
                 Items(items);
                 break;
-            case SwipeView swipe:
-                View(swipe.Content);
-                foreach (var swipeItem in swipe.LeftItems.Concat(swipe.RightItems).Concat(swipe.TopItems).Concat(swipe.BottomItems).OfType<SwipeItem>())
-                    Tap($"swipe: {swipeItem.Text}", swipeItem.Text, ((Microsoft.Maui.ISwipeItem)swipeItem).OnInvoked);
+            case RefreshView refresh:
+                if (refresh.IsEnabled) Targets.Add(new Phone.Target("swipe", "down", _ => refresh.IsRefreshing = true));
+                View(refresh.Content);
                 break;
             default:
                 foreach (var child in ((IVisualTreeElement)element).GetVisualChildren()) View(child as Element);
@@ -161,7 +160,13 @@ sealed class ScreenWriter(Phone phone)
     void Items(ItemsView view)
     {
         var items = view.ItemsSource?.Cast<object>().ToList() ?? [];
-        if (view is CarouselView carousel && items.Count > 0) items = [items[Math.Clamp(carousel.Position, 0, items.Count - 1)]];
+        if (view is CarouselView carousel && items.Count > 0)
+        {
+            var last = items.Count - 1;
+            Targets.Add(new Phone.Target("swipe", "left", _ => carousel.Position = Math.Min(carousel.Position + 1, last)));
+            Targets.Add(new Phone.Target("swipe", "right", _ => carousel.Position = Math.Max(carousel.Position - 1, 0)));
+            items = [items[Math.Clamp(carousel.Position, 0, last)]];
+        }
         if (items.Count == 0)
         {
             if (view.EmptyView is string empty) Line($"label: {empty}");
@@ -201,9 +206,10 @@ sealed class ScreenWriter(Phone phone)
         {
             var chosen = template is DataTemplateSelector selector ? selector.SelectTemplate(item, view) : template;
             itemView = (View)chosen.CreateContent();
-            // Parented to the list so RelativeSource AncestorType bindings find the page's view model.
-            itemView.Parent = view;
+            // The item is its binding context before it is parented (as a platform's item holder does), so no
+            // binding sees the page's view model; parented to the list so RelativeSource AncestorType bindings find it.
             itemView.BindingContext = item;
+            itemView.Parent = view;
             if (view is SelectableItemsView selectable) s_selectable.AddOrUpdate(itemView, () => selectable.SelectedItem = item);
             cache.AddOrUpdate(item, itemView);
         }

@@ -160,7 +160,7 @@ public class SyncOutboxService
         }
 
         // Hard-delete locally the rows whose delete was requested.
-        foreach (var row in rows.Where(r => r.HardDeleteRequested))
+        foreach (var row in deletes.Where(r => r.HardDeleteRequested))
         {
             // Deleted rows skip the marking loop above, so they go straight to local removal here.
             await HardDeleteAsync(row);

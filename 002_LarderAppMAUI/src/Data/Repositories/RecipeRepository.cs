@@ -169,6 +169,7 @@ public class RecipeRepository :
                 current.InventoryItemId = ingredient.InventoryItemId;
                 current.Quantity = ingredient.Quantity;
                 current.UnitOfMeasure = ingredient.UnitOfMeasure;
+                current.IsMainIngredient = ingredient.IsMainIngredient;
                 current.LastModifiedUtc = DateTime.UtcNow;
                 // The child's status comes from the caller's object rather than being set here, so
                 // the caller decides whether the edit counts as unsynced.

@@ -69,7 +69,8 @@ public partial class IngredientEditViewModel : ObservableObject
 
         Name = item.Name;
         SelectedCategory = Categories.FirstOrDefault(c => c.Id == item.CategoryId);
-        QuantityText = item.Quantity.ToString();
+        // The store gives 1 back as 1.0; the format drops trailing zeros without an exponent.
+        QuantityText = item.Quantity.ToString("0.############################");
         SelectedUnitOfMeasure = item.UnitOfMeasure;
         IsStaple = item.IsStaple;
         Notes = item.Notes;

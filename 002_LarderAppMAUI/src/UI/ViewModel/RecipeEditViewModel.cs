@@ -49,7 +49,7 @@ public partial class RecipeEditViewModel : ObservableObject
 
     public ObservableCollection<RecipeStepRowViewModel> Steps { get; } = [];
 
-    public IReadOnlyList<UoM> UnitOfMeasureOptions { get; } = Enum.GetValues<UoM>();
+    public static IReadOnlyList<UoM> UnitOfMeasureOptions { get; } = Enum.GetValues<UoM>();
 
     [ObservableProperty]
     private string title = "Add Recipe";
