@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using LarderApp.Core.Models;
 using LarderApp.Host;
-using LarderApp.MAUI.Auth;
 using LarderApp.MAUI.Services.Interfaces;
 using LarderApp.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -175,8 +174,8 @@ public class IngredientScreenTests(Backend backend) : IClassFixture<Backend>
 
     private static async Task<List<InventoryItem>> ItemsAsync(Phone phone)
     {
-        var user = await phone.Services.GetRequiredService<IActiveUserProvider>().GetActiveUserIdAsync();
-        return (await phone.Services.GetRequiredService<IInventoryItemService>().GetAllForUserAsync(user!.Value)).ToList();
+        var user = await Backend.UserAsync(phone);
+        return (await phone.Services.GetRequiredService<IInventoryItemService>().GetAllForUserAsync(user)).ToList();
     }
 
     private static async Task<InventoryItem> ItemAsync(Phone phone, string name)

@@ -1,6 +1,5 @@
 using LarderApp.Core.Models;
 using LarderApp.Host;
-using LarderApp.MAUI.Auth;
 using LarderApp.MAUI.Services.Interfaces;
 using LarderApp.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -151,14 +150,11 @@ public class RecipeScreenTests(Backend backend) : IClassFixture<Backend>
     private static List<string> Names(string screen)
         => screen.Split('\n').Where(l => l.StartsWith("- label: ")).Select(l => l["- label: ".Length..]).ToList();
 
-    private static async Task<Guid> UserAsync(Phone phone)
-        => (await phone.Services.GetRequiredService<IActiveUserProvider>().GetActiveUserIdAsync())!.Value;
-
     private static async Task<List<Recipe>> RecipesAsync(Phone phone)
-        => (await phone.Services.GetRequiredService<IRecipeService>().GetAllForUserAsync(await UserAsync(phone))).ToList();
+        => (await phone.Services.GetRequiredService<IRecipeService>().GetAllForUserAsync(await Backend.UserAsync(phone))).ToList();
 
     private static async Task<InventoryItem> ItemAsync(Phone phone, string name)
-        => (await phone.Services.GetRequiredService<IInventoryItemService>().GetAllForUserAsync(await UserAsync(phone))).Single(i => i.Name == name);
+        => (await phone.Services.GetRequiredService<IInventoryItemService>().GetAllForUserAsync(await Backend.UserAsync(phone))).Single(i => i.Name == name);
 
     private static async Task SetStockAsync(Phone phone, string name, decimal quantity, UoM unit)
     {

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using LarderApp.Core.Interfaces;
 using LarderApp.Core.Models;
 using LarderApp.Host;
-using LarderApp.MAUI.Auth;
 using LarderApp.MAUI.Services;
 using LarderApp.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -137,7 +136,7 @@ public class SettingsScreenTests(Backend backend) : IClassFixture<Backend>
     {
         using var phone = backend.SignIn();
         var server = backend.ClientFor(phone);
-        var user = (await phone.Services.GetRequiredService<IActiveUserProvider>().GetActiveUserIdAsync())!.Value;
+        var user = await Backend.UserAsync(phone);
         var categories = phone.Services.GetRequiredService<ICategoryRepository>();
         phone.Send("tap Settings");
         phone.Send("tap Sync Settings");

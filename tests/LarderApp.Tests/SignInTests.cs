@@ -33,13 +33,13 @@ public class SignInTests(Backend backend) : IClassFixture<Backend>
         Guid first;
         using (var phone = backend.SignIn(account))
         {
-            first = await UserAsync(phone);
+            first = await Backend.UserAsync(phone);
             phone.Send("resume"); // sends the seeded rows
         }
 
         using var other = backend.SignIn(account);
 
-        Assert.Equal(first, await UserAsync(other));
+        Assert.Equal(first, await Backend.UserAsync(other));
         Assert.Equal(Defaults, await LocalCountsAsync(other));
         Assert.Equal(Defaults, await ServerCountsAsync(backend.ClientFor(other)));
     }
@@ -102,12 +102,9 @@ public class SignInTests(Backend backend) : IClassFixture<Backend>
         Assert.Null(await tokens.GetRefreshTokenAsync());
     }
 
-    private static async Task<Guid> UserAsync(Phone phone)
-        => (await phone.Services.GetRequiredService<IActiveUserProvider>().GetActiveUserIdAsync())!.Value;
-
     private static async Task<int[]> LocalCountsAsync(Phone phone)
     {
-        var (services, user) = (phone.Services, await UserAsync(phone));
+        var (services, user) = (phone.Services, await Backend.UserAsync(phone));
         return
         [
             (await services.GetRequiredService<ICategoryRepository>().GetAllForUserAsync(user)).Count(),

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using LarderApp.Core.Interfaces;
 using LarderApp.Core.Models;
 using LarderApp.Host;
-using LarderApp.MAUI.Auth;
 using LarderApp.MAUI.Services;
 using LarderApp.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -30,7 +29,7 @@ public class StartTests(Backend backend) : IClassFixture<Backend>
         using (var phone = backend.SignIn(account, home))
         {
             server = backend.ClientFor(phone);
-            user = await ActiveUserAsync(phone);
+            user = await Backend.UserAsync(phone);
             await AddLocalAsync(phone, user, "Local Spices");
         }
         await AddOnServerAsync(server, user, "Server Grains");
@@ -47,7 +46,7 @@ public class StartTests(Backend backend) : IClassFixture<Backend>
     {
         using var phone = backend.SignIn();
         var server = backend.ClientFor(phone);
-        var user = await ActiveUserAsync(phone);
+        var user = await Backend.UserAsync(phone);
         await AddLocalAsync(phone, user, "Local Herbs");
         await AddOnServerAsync(server, user, "Server Pulses");
         Assert.DoesNotContain("Local Herbs", await ServerNamesAsync(server));
@@ -57,9 +56,6 @@ public class StartTests(Backend backend) : IClassFixture<Backend>
         Assert.Contains("Local Herbs", await ServerNamesAsync(server));
         Assert.Contains("Server Pulses", await LocalNamesAsync(phone, user));
     }
-
-    private static async Task<Guid> ActiveUserAsync(Phone phone)
-        => (await phone.Services.GetRequiredService<IActiveUserProvider>().GetActiveUserIdAsync())!.Value;
 
     private static Category NewCategory(Guid user, string name, SyncStatus status)
         => new() { Id = Guid.NewGuid(), UserId = user, Name = name, SyncStatus = status, LastModifiedUtc = DateTime.UtcNow };

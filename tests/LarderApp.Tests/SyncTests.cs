@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using LarderApp.Core.Interfaces;
 using LarderApp.Core.Models;
 using LarderApp.Host;
-using LarderApp.MAUI.Auth;
 using LarderApp.MAUI.Services;
 using LarderApp.MAUI.Services.Interfaces;
 using LarderApp.MAUI.Sync;
@@ -94,7 +93,7 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
         Assert.Equal(new SyncResult(0, 0, SeededRows), result);
         // All six tables: the 20 rows above, and the two recipes' 6 ingredients and 6 steps.
         Assert.Equal(32, Get<IPendingSyncTracker>(phone).PendingCount);
-        var user = (await Get<IActiveUserProvider>(phone).GetActiveUserIdAsync())!.Value;
+        var user = await Backend.UserAsync(phone);
         Assert.All(await Get<ICategoryRepository>(phone).GetAllForUserAsync(user),
             c => Assert.Equal(SyncStatus.PendingCreate, c.SyncStatus));
     }
@@ -155,7 +154,7 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
     {
         var phone = backend.SignIn();
         Assert.Equal(new SyncResult(SeededRows, 0, 0), await Get<SyncOutboxService>(phone).RunSyncAsync());
-        return (phone, (await Get<IActiveUserProvider>(phone).GetActiveUserIdAsync())!.Value, backend.ClientFor(phone));
+        return (phone, await Backend.UserAsync(phone), backend.ClientFor(phone));
     }
 
     private static Category NewCategory(Guid user, string name)

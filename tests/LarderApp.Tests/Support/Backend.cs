@@ -59,6 +59,10 @@ public sealed class Backend : IDisposable
         return client;
     }
 
+    /// <summary>The id of the user signed in on the phone.</summary>
+    public static async Task<Guid> UserAsync(Phone phone)
+        => (await phone.Services.GetRequiredService<IActiveUserProvider>().GetActiveUserIdAsync())!.Value;
+
     public void Dispose()
     {
         _app.StopAsync().GetAwaiter().GetResult();
