@@ -27,7 +27,8 @@ public class RecipeAvailabilityService : IRecipeAvailabilityService
     public RecipeAvailabilityResult Evaluate(Recipe recipe, IReadOnlyList<InventoryItem> inventory)
     {
         var byId = inventory.ToDictionary(i => i.Id);
-        var rows = recipe.Ingredients.Select(ingredient =>
+        // An ingredient removed in the editor but not yet synced away does not count.
+        var rows = recipe.Ingredients.Where(i => i.SyncStatus != SyncStatus.PendingDelete).Select(ingredient =>
         {
             byId.TryGetValue(ingredient.InventoryItemId, out var item);
             if (item is null || item.Quantity <= 0)

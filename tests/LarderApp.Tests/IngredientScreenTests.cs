@@ -53,8 +53,6 @@ public class IngredientScreenTests(Backend backend) : IClassFixture<Backend>
     public async Task DeletingAnItemARecipeUsesWarnsBeforeItDeletes()
     {
         using var phone = backend.SignIn();
-        // Synced first, so the delete is kept as a pending delete beside the recipe that uses it.
-        phone.Send("tap Sync Now");
         phone.Send("tap Ingredients");
 
         phone.Send("tap Delete");

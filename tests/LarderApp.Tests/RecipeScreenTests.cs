@@ -1,5 +1,8 @@
+using System.Net.Http.Json;
+using LarderApp.Core.Interfaces;
 using LarderApp.Core.Models;
 using LarderApp.Host;
+using LarderApp.MAUI.Services;
 using LarderApp.MAUI.Services.Interfaces;
 using LarderApp.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -141,9 +144,42 @@ public class RecipeScreenTests(Backend backend) : IClassFixture<Backend>
         var after = (await RecipesAsync(phone)).Single(r => r.Id == before.Id);
         Assert.Equal("Soft Eggs", after.Name);
         var steps = before.Steps.OrderBy(s => s.StepNumber).ToList();
-        Assert.Equal([(steps[0].Id, 1), (steps[2].Id, 2)], after.Steps.OrderBy(s => s.StepNumber).Select(s => (s.Id, s.StepNumber)));
+        Assert.Equal([(steps[0].Id, 1), (steps[2].Id, 2)], after.Steps.Where(s => s.SyncStatus != SyncStatus.PendingDelete)
+            .OrderBy(s => s.StepNumber).Select(s => (s.Id, s.StepNumber)));
         Assert.Equal(before.Ingredients.Select(i => i.Id).Order(), after.Ingredients.Select(i => i.Id).Order());
         Assert.All(after.Ingredients, i => Assert.True(i.IsMainIngredient));
+    }
+
+    [Fact]
+    public async Task AStepAndAnIngredientRemovedFromASyncedRecipeStayHiddenAndLeaveTheServerWithTheNextSync()
+    {
+        using var phone = backend.SignIn(); // the sign-in pushed the seeded recipes
+        var before = (await RecipesAsync(phone)).Single(r => r.Name == "Scrambled Eggs");
+        phone.Send("tap Scrambled Eggs");
+        phone.Send("tap Edit");
+        phone.Send("tap Steps");
+        phone.Send("tap 3 Remove"); // the last step: no other row changes, so only the removals are pending
+        var removed = phone.Send("tap Ingredients").Split('\n').First(l => l is "label: Eggs" or "label: Milk")["label: ".Length..];
+        phone.Send("tap 1 Remove");
+
+        Assert.Contains("label: 1/1 on hand (100 %)", phone.Send("tap Save"));
+        Assert.DoesNotContain("Pour in the eggs", phone.Send("tap Steps"));
+        Assert.DoesNotContain($"label: {removed}\n", phone.Send("tap Ingredients"));
+        phone.Send("tap Edit");
+        phone.Send("tap Save");
+        phone.Send("tap Sync Now");
+
+        var removedId = (await ItemAsync(phone, removed)).Id;
+        var steps = before.Steps.OrderBy(s => s.StepNumber).Take(2).Select(s => s.Id).Order();
+        var ingredients = before.Ingredients.Where(i => i.InventoryItemId != removedId).Select(i => i.Id);
+        var local = (await phone.Services.GetRequiredService<IRecipeRepository>().GetByIdAsync(before.Id, before.UserId))!;
+        var server = (await backend.ClientFor(phone).GetFromJsonAsync<List<Recipe>>("/api/recipes", SyncOutboxService.JsonPayloadOptions))!
+            .Single(r => r.Id == before.Id);
+        foreach (var recipe in new[] { local, server })
+        {
+            Assert.Equal(steps, recipe.Steps.Select(s => s.Id).Order());
+            Assert.Equal(ingredients, recipe.Ingredients.Select(i => i.Id));
+        }
     }
 
     // The first line of each list item.

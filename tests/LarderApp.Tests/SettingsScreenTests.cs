@@ -12,7 +12,7 @@ namespace LarderApp.Tests;
 public class SettingsScreenTests(Backend backend) : IClassFixture<Backend>
 {
     [Fact]
-    public void SettingsShowsTheAccountAndThePendingCountAndRestoreDefaultDataPutsBackADeletedDefault()
+    public async Task SettingsShowsTheAccountAndThePendingCountAndRestoreDefaultDataPutsBackADeletedDefault()
     {
         var account = Backend.NewAccount();
         using var phone = backend.SignIn(account);
@@ -27,11 +27,11 @@ public class SettingsScreenTests(Backend backend) : IClassFixture<Backend>
         phone.Send("tap Delete");
         Assert.Contains("label: 1 change(s) waiting to sync.", phone.Send("back"));
 
-        phone.Send("tap Sync Now");
         phone.Send("tap Restore Default Data");
         Assert.Contains("label: Added back 1 item(s).", phone.Send("tap Restore"));
         phone.Send("tap OK");
         Assert.Contains("- label: Frozen\n", phone.Send("tap Manage Categories"));
+        Assert.Contains("Frozen", await ServerNamesAsync(backend.ClientFor(phone), "categories"));
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public class SettingsScreenTests(Backend backend) : IClassFixture<Backend>
         phone.Send("tap Sync Settings");
 
         var screen = phone.Send("tap 2 Sync Now");
-        Assert.Contains("Push complete - 20 succeeded, 0 conflicted", screen);
+        Assert.Contains("Push complete - nothing to push.", screen);
         Assert.Contains("Pull complete - up to date with the server.", screen);
         Assert.Contains("label: Pending changes: 0", screen);
         Assert.Equal(6, (await ServerNamesAsync(server, "categories")).Count);

@@ -24,6 +24,7 @@ public class SignInTests(Backend backend) : IClassFixture<Backend>
         Assert.Contains("--- flyout\nlabel: C\nlabel: Cook ", phone.Screen);
         Assert.Contains($"label: {account}\n", phone.Screen);
         Assert.Equal(Defaults, await LocalCountsAsync(phone));
+        Assert.Equal(Defaults, await ServerCountsAsync(backend.ClientFor(phone)));
     }
 
     [Fact]

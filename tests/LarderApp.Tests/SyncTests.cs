@@ -16,9 +16,6 @@ namespace LarderApp.Tests;
 
 public class SyncTests(Backend backend) : IClassFixture<Backend>
 {
-    // The defaults a first sign-in seeds: 6 categories, 5 recipe types, 7 items and 2 recipes.
-    private const int SeededRows = 20;
-
     [Fact]
     public async Task ACreateAnUpdateAndADeleteReachTheServerAndEndSyncedWithTheServersTimeOrRemoved()
     {
@@ -79,7 +76,7 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
     public async Task WhenTheServerCannotBeReachedTheRowsStayPendingAndCountAsTransientFailures()
     {
         var (home, account) = (backend.NewHome(), Backend.NewAccount());
-        backend.SignIn(account, home).Dispose(); // the seeded rows are not pushed yet
+        backend.SignIn(account, home).Dispose();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -87,15 +84,14 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
         Environment.SetEnvironmentVariable("LARDER_HOME", home);
         Environment.SetEnvironmentVariable("LARDER_API_URL", $"http://127.0.0.1:{closedPort}");
         using var phone = Phone.Start();
+        var user = await Backend.UserAsync(phone);
+        await Get<ICategoryService>(phone).AddAsync(NewCategory(user, "Spices"));
 
         var result = await Get<SyncOutboxService>(phone).RunSyncAsync();
 
-        Assert.Equal(new SyncResult(0, 0, SeededRows), result);
-        // All six tables: the 20 rows above, and the two recipes' 6 ingredients and 6 steps.
-        Assert.Equal(32, Get<IPendingSyncTracker>(phone).PendingCount);
-        var user = await Backend.UserAsync(phone);
-        Assert.All(await Get<ICategoryRepository>(phone).GetAllForUserAsync(user),
-            c => Assert.Equal(SyncStatus.PendingCreate, c.SyncStatus));
+        Assert.Equal(new SyncResult(0, 0, 1), result);
+        Assert.Equal(1, Get<IPendingSyncTracker>(phone).PendingCount);
+        Assert.Equal(SyncStatus.PendingCreate, (await LocalAsync(phone, user, "Spices"))!.SyncStatus);
     }
 
     [Fact]
@@ -149,11 +145,10 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
 
     private static T Get<T>(Phone phone) where T : notnull => phone.Services.GetRequiredService<T>();
 
-    // A fresh account signed in, with its seeded rows pushed once so every row starts Synced.
+    // A fresh account signed in; the sign-in pushed its seeded rows, so every row starts Synced.
     private async Task<(Phone, Guid, HttpClient)> SyncedPhoneAsync()
     {
         var phone = backend.SignIn();
-        Assert.Equal(new SyncResult(SeededRows, 0, 0), await Get<SyncOutboxService>(phone).RunSyncAsync());
         return (phone, await Backend.UserAsync(phone), backend.ClientFor(phone));
     }
 

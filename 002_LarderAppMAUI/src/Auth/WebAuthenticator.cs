@@ -25,19 +25,22 @@ public class WebAuthenticator
     private readonly IActiveUserProvider _activeUserProvider;
     private readonly SyncPullService _syncPullService;
     private readonly DefaultDataSeedService _defaultDataSeedService;
+    private readonly SyncOutboxService _syncOutboxService;
 
     public WebAuthenticator(
         HttpClient apiClient,
         ITokenStore tokenStore,
         IActiveUserProvider activeUserProvider,
         SyncPullService syncPullService,
-        DefaultDataSeedService defaultDataSeedService)
+        DefaultDataSeedService defaultDataSeedService,
+        SyncOutboxService syncOutboxService)
     {
         _apiClient = apiClient;
         _tokenStore = tokenStore;
         _activeUserProvider = activeUserProvider;
         _syncPullService = syncPullService;
         _defaultDataSeedService = defaultDataSeedService;
+        _syncOutboxService = syncOutboxService;
     }
 
     /// <summary>
@@ -153,6 +156,7 @@ public class WebAuthenticator
             if (await _defaultDataSeedService.IsLikelyFirstLoginAsync(userId))
             {
                 await _defaultDataSeedService.SeedDefaultsAsync(userId);
+                await _syncOutboxService.RunSyncAsync();
             }
         }
         catch

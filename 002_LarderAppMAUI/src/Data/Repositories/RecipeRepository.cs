@@ -110,7 +110,8 @@ public class RecipeRepository :
     }
 
     // marks the parent and its whole tree Synced in one save, keeping the
-    // LastModifiedUtc the server stamped
+    // LastModifiedUtc the server stamped; children still PendingDelete were left out of the
+    // tree the server accepted, so they are removed locally
     public async Task MarkTreeSyncedAsync(Guid id, DateTime serverLastModifiedUtc)
     {
         await using var context = await _contextFactory.CreateDbContextAsync();
@@ -121,6 +122,8 @@ public class RecipeRepository :
 
         existing.SyncStatus = SyncStatus.Synced;
         existing.LastModifiedUtc = serverLastModifiedUtc;
+        existing.Ingredients.RemoveAll(i => i.SyncStatus == SyncStatus.PendingDelete);
+        existing.Steps.RemoveAll(s => s.SyncStatus == SyncStatus.PendingDelete);
         foreach (var ingredient in existing.Ingredients)
             ingredient.SyncStatus = SyncStatus.Synced;
         foreach (var step in existing.Steps)

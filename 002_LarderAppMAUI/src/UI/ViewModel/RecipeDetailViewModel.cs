@@ -142,8 +142,8 @@ public partial class RecipeDetailViewModel : ObservableObject
         }
 
         Steps.Clear();
-        // Steps are shown by StepNumber, not in their stored order.
-        foreach (var step in recipe.Steps.OrderBy(s => s.StepNumber))
+        // Steps are shown by StepNumber, not in their stored order; removed ones wait hidden for the sync.
+        foreach (var step in recipe.Steps.Where(s => s.SyncStatus != SyncStatus.PendingDelete).OrderBy(s => s.StepNumber))
             Steps.Add(step);
 
         // Previous errors are cleared only after a full load. Every early return keeps whatever

@@ -128,7 +128,8 @@ public partial class RecipeEditViewModel : ObservableObject
         // Item names come from the inventory; an ingredient whose item is gone keeps a placeholder.
         var itemNames = (await _inventoryItemService.GetAllForUserAsync(userId.Value)).ToDictionary(i => i.Id, i => i.Name);
         Ingredients.Clear();
-        foreach (var ingredient in _recipe?.Ingredients ?? [])
+        // Rows removed earlier and not yet synced away stay hidden; SaveAsync keeps them in the recipe.
+        foreach (var ingredient in (_recipe?.Ingredients ?? []).Where(i => i.SyncStatus != SyncStatus.PendingDelete))
             Ingredients.Add(new RecipeIngredientRowViewModel
             {
                 Id = ingredient.Id,
@@ -140,7 +141,7 @@ public partial class RecipeEditViewModel : ObservableObject
             });
 
         Steps.Clear();
-        foreach (var step in (_recipe?.Steps ?? []).OrderBy(s => s.StepNumber))
+        foreach (var step in (_recipe?.Steps ?? []).Where(s => s.SyncStatus != SyncStatus.PendingDelete).OrderBy(s => s.StepNumber))
             Steps.Add(new RecipeStepRowViewModel { Id = step.Id, StepNumber = step.StepNumber, Text = step.Text });
         RenumberSteps();
 
@@ -224,7 +225,8 @@ public partial class RecipeEditViewModel : ObservableObject
         recipe.Notes = Notes;
 
         // Loaded rows are reused (same id and sync status) so the repository's diff updates them;
-        // new rows get their ids from the repository.
+        // new rows get their ids from the repository. Hidden rows already removed are kept, so their
+        // removal still reaches the server (removing them again would delete them outright).
         var loadedIngredients = recipe.Ingredients.ToDictionary(i => i.Id);
         recipe.Ingredients = Ingredients.Select(row =>
         {
@@ -234,7 +236,7 @@ public partial class RecipeEditViewModel : ObservableObject
             ingredient.UnitOfMeasure = row.UnitOfMeasure;
             ingredient.IsMainIngredient = row.IsMainIngredient;
             return ingredient;
-        }).ToList();
+        }).Concat(loadedIngredients.Values.Where(i => i.SyncStatus == SyncStatus.PendingDelete)).ToList();
 
         // Blank steps are dropped and the rest numbered in order.
         var loadedSteps = recipe.Steps.ToDictionary(s => s.Id);
@@ -244,7 +246,7 @@ public partial class RecipeEditViewModel : ObservableObject
             step.StepNumber = index + 1;
             step.Text = row.Text.Trim();
             return step;
-        }).ToList();
+        }).Concat(loadedSteps.Values.Where(s => s.SyncStatus == SyncStatus.PendingDelete)).ToList();
 
         if (_recipe is null)
             await _recipeService.AddAsync(recipe);

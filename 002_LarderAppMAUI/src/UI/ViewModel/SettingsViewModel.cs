@@ -113,6 +113,9 @@ public partial class SettingsViewModel : ObservableObject
             return;
         }
 
+        // Deletes still pending are pushed first, so a default deleted since the last sync is gone
+        // locally before seeding adds it back under the same name.
+        await _syncOutboxService.RunSyncAsync();
         int created = await _defaultDataSeedService.SeedDefaultsAsync(userId.Value);
         await _syncOutboxService.RunSyncAsync();
 
