@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace LarderApp.Tests;
 
 // The seeded recipes: Scrambled Eggs (Breakfast; Eggs 3 ea, Milk 2 tbsp: 2/2 on hand) and Garlic Butter Chicken
-// (Dinner; Chicken Breast 2 kg on hand, Garlic 2 ea and Olive Oil 2 tbsp short, Salt 1 tsp not comparable: 1/3).
+// (Dinner; Chicken Breast 2 kg and Olive Oil 2 tbsp on hand, Garlic 2 ea short, Salt 1 tsp not comparable: 2/3).
 public class RecipeScreenTests(Backend backend) : IClassFixture<Backend>
 {
     [Fact]
@@ -20,9 +20,8 @@ public class RecipeScreenTests(Backend backend) : IClassFixture<Backend>
         Assert.Equal(["Scrambled Eggs", "Garlic Butter Chicken"], Names(phone.Screen));
         Assert.Contains("- label: Scrambled Eggs\n  label: Eggs\n  label: 100 %", phone.Screen);
 
-        // Enough garlic and oil bring the chicken to 100 % too; the tie goes by name.
+        // Enough garlic brings the chicken to 100 % too; the tie goes by name.
         await SetStockAsync(phone, "Garlic", 2, UoM.EA);
-        await SetStockAsync(phone, "Olive Oil", 1, UoM.L);
         var screen = phone.Send("swipe down");
 
         Assert.Equal(["Garlic Butter Chicken", "Scrambled Eggs"], Names(screen));
@@ -75,14 +74,14 @@ public class RecipeScreenTests(Backend backend) : IClassFixture<Backend>
         using var phone = backend.SignIn();
         var screen = phone.Send("tap Garlic Butter Chicken");
         Assert.StartsWith("page: RecipeDetailPage \"Garlic Butter Chicken\"", screen);
-        Assert.Contains("label: 1/3 on hand (33 %)", screen);
+        Assert.Contains("label: 2/3 on hand (67 %)", screen);
         Assert.Contains("label: Type: Dinner", screen);
 
         screen = phone.Send("tap Ingredients");
 
         Assert.Contains("label: Chicken Breast\nlabel: 2.0 kg\nlabel: Available\n", screen);
         Assert.Contains("label: Garlic\nlabel: 2.0 EA\nlabel: Insufficient\n", screen);
-        Assert.Contains("label: Olive Oil\nlabel: 2.0 tbsp\nlabel: Insufficient\nlabel: (unit differs from stock)\n", screen);
+        Assert.Contains("label: Olive Oil\nlabel: 2.0 tbsp\nlabel: Available\nlabel: (unit differs from stock)\n", screen);
         Assert.Contains("label: Salt\nlabel: 1.0 tsp\nlabel: Ignored\nlabel: (unit differs from stock)\n", screen);
     }
 

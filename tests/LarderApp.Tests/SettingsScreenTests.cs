@@ -61,6 +61,9 @@ public class SettingsScreenTests(Backend backend) : IClassFixture<Backend>
         phone.Send($"tap {RowNumber(screen, "Beverages")} Delete");
         screen = phone.Send("tap Delete");
         Assert.DoesNotContain("Beverages", screen);
+        // The deleted row waits to upload its delete; its name is free again all the same.
+        screen = Add(phone, "Beverages");
+        Assert.Contains("- label: Beverages\n  label: Used by 0\n", screen);
 
         screen = phone.Send($"tap {RowNumber(screen, "Dairy")} Delete");
         Assert.Contains("sheet: 'Dairy' is used by 2 ingredients: Eggs, Milk. Move them to:", screen);
@@ -129,6 +132,12 @@ public class SettingsScreenTests(Backend backend) : IClassFixture<Backend>
         Assert.DoesNotContain("failed:", screen);
         Assert.DoesNotContain(await ServerNamesAsync(server, "recipes"), n => n.StartsWith("Test Recipe "));
         Assert.Equal(6, (await ServerNamesAsync(server, "categories")).Count);
+
+        // Rows made for one account are not updated once another account signs in.
+        phone.Send("tap Create All");
+        Environment.SetEnvironmentVariable("LARDER_GOOGLE_ACCOUNT", Backend.NewAccount());
+        phone.Send("tap Sign In");
+        Assert.Contains("Nothing to update yet - press Create All first.", phone.Send("tap Update All"));
     }
 
     [Fact]

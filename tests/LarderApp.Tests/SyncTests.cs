@@ -10,6 +10,8 @@ using LarderApp.MAUI.Services.Interfaces;
 using LarderApp.MAUI.Sync;
 using LarderApp.MAUI.Sync.Interface;
 using LarderApp.Tests.Support;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LarderApp.Tests;
@@ -76,7 +78,9 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
     public async Task WhenTheServerCannotBeReachedTheRowsStayPendingAndCountAsTransientFailures()
     {
         var (home, account) = (backend.NewHome(), Backend.NewAccount());
-        backend.SignIn(account, home).Dispose();
+        var signedIn = backend.SignIn(account, home);
+        var lastSynced = Get<ISyncTimestampTracker>(signedIn).LastSyncedUtc;
+        signedIn.Dispose();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -92,6 +96,30 @@ public class SyncTests(Backend backend) : IClassFixture<Backend>
         Assert.Equal(new SyncResult(0, 0, 1), result);
         Assert.Equal(1, Get<IPendingSyncTracker>(phone).PendingCount);
         Assert.Equal(SyncStatus.PendingCreate, (await LocalAsync(phone, user, "Spices"))!.SyncStatus);
+        // The start's pull failed too, so the last sync is still the sign-in's.
+        Assert.Equal(lastSynced, Get<ISyncTimestampTracker>(phone).LastSyncedUtc);
+    }
+
+    [Fact]
+    public async Task APullAnsweredWithNullKeepsTheLocalRowsAndRecordsNoSync()
+    {
+        var (home, account) = (backend.NewHome(), Backend.NewAccount());
+        var signedIn = backend.SignIn(account, home);
+        var lastSynced = Get<ISyncTimestampTracker>(signedIn).LastSyncedUtc;
+        var backendClient = backend.ClientFor(signedIn);
+        signedIn.Dispose();
+        // A server that answers the recipes with a JSON null and every other collection as the backend does.
+        await using var server = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        server.MapGet("/api/{resource}", async (string resource) => Results.Content(
+            resource == "recipes" ? "null" : await backendClient.GetStringAsync($"/api/{resource}"), "application/json"));
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("LARDER_HOME", home);
+        Environment.SetEnvironmentVariable("LARDER_API_URL", server.Urls.First());
+
+        using var phone = Phone.Start();
+
+        Assert.Equal(2, (await Get<IRecipeRepository>(phone).GetAllForUserAsync(await Backend.UserAsync(phone))).Count());
+        Assert.Equal(lastSynced, Get<ISyncTimestampTracker>(phone).LastSyncedUtc);
     }
 
     [Fact]

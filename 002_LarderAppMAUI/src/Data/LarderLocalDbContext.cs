@@ -29,8 +29,8 @@ namespace LarderApp.MAUI.Data
                 entity.Property(c => c.Id).ValueGeneratedNever();
                 entity.Property(c => c.Name).IsRequired();
                 // Names are unique per user, so a pulled row whose name matches a different local
-                // id fails on insert.
-                entity.HasIndex(c => new { c.UserId, c.Name }).IsUnique();
+                // id fails on insert. A row kept only to upload its delete no longer holds its name.
+                entity.HasIndex(c => new { c.UserId, c.Name }).IsUnique().HasFilter($"SyncStatus <> {(int)SyncStatus.PendingDelete}");
             });
 
             builder.Entity<Core.Models.RecipeType>(entity =>

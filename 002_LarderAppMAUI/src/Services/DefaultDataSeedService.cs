@@ -20,7 +20,7 @@ public class DefaultDataSeedService
         new("Onion", "Produce", 3, UoM.EA, true),
         new("Garlic", "Produce", 1, UoM.EA, true),
         new("Chicken Breast", "Meat", 2, UoM.kg, false),
-        new("Olive Oil", "Pantry", 1, UoM.mL, true),
+        new("Olive Oil", "Pantry", 1, UoM.L, true),
         new("Salt", "Pantry", 1, UoM.kg, true),
     };
 

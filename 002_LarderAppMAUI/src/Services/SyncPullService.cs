@@ -67,7 +67,7 @@ public class SyncPullService
 
         // Order matters: categories and recipe types must exist locally before the rows that
         // reference them are inserted.
-        await MergeAsync<Category>(
+        var completed = await MergeAsync<Category>(
             "/api/categories",
             userId.Value,
             _categoryRepository.GetSyncSnapshotAsync,
@@ -77,7 +77,7 @@ public class SyncPullService
             c => c.Id,
             c => c.LastModifiedUtc);
 
-        await MergeAsync<RecipeType>(
+        completed &= await MergeAsync<RecipeType>(
             "/api/recipe-types",
             userId.Value,
             _recipeTypeRepository.GetSyncSnapshotAsync,
@@ -88,7 +88,7 @@ public class SyncPullService
             rt => rt.LastModifiedUtc);
 
         // InventoryItems reference Category via CategoryId; pull categories first.
-        await MergeAsync<InventoryItem>(
+        completed &= await MergeAsync<InventoryItem>(
             "/api/inventory-items",
             userId.Value,
             _inventoryItemRepository.GetSyncSnapshotAsync,
@@ -99,7 +99,7 @@ public class SyncPullService
             i => i.LastModifiedUtc);
 
         // Recipes reference RecipeType via TypeId; pull recipe types first.
-        await MergeAsync<Recipe>(
+        completed &= await MergeAsync<Recipe>(
             "/api/recipes",
             userId.Value,
             _recipeRepository.GetSyncSnapshotAsync,
@@ -109,16 +109,20 @@ public class SyncPullService
             r => r.Id,
             r => r.LastModifiedUtc);
 
-        // Reached after all four merges return, including a merge that returned early on a failed
-        // or empty response.
-        _syncTimestampTracker.RecordSyncCompleted();
+        // Recorded only when all four merges completed; a merge that returned early on a failed
+        // or missing response leaves the last sync time as it was.
+        if (completed)
+        {
+            _syncTimestampTracker.RecordSyncCompleted();
+        }
     }
 
     /// <summary>
     /// Merges one server collection into local storage. Only rows in Saved state may be overwritten
-    /// or removed; rows with pending local changes always keep their local copy.
+    /// or removed; rows with pending local changes always keep their local copy. Returns false when
+    /// the server's collection could not be had, and the merge was skipped.
     /// </summary>
-    private async Task MergeAsync<TEntity>(
+    private async Task<bool> MergeAsync<TEntity>(
         string resourcePath,
         Guid userId,
         Func<Guid, Task<Dictionary<Guid, SyncSnapshot>>> getLocalSnapshot,
@@ -133,13 +137,15 @@ public class SyncPullService
         // list would delete every Saved row.
         if (!response.Success || response.JsonArrayPayload == null)
         {
-            return;
+            return false;
         }
 
-        // A JSON null payload becomes an empty list. For a Saved row that list means deletion in
-        // the loop below.
-        var pulled = JsonSerializer.Deserialize<List<TEntity>>(response.JsonArrayPayload, SyncOutboxService.JsonPayloadOptions)
-                     ?? new List<TEntity>();
+        // A JSON null payload is a missing payload too, not an empty list.
+        var pulled = JsonSerializer.Deserialize<List<TEntity>>(response.JsonArrayPayload, SyncOutboxService.JsonPayloadOptions);
+        if (pulled == null)
+        {
+            return false;
+        }
 
         var localSnapshot = await getLocalSnapshot(userId);
         // Collects every id the server returned, so the second pass can tell which local rows are
@@ -177,5 +183,7 @@ public class SyncPullService
                 await deleteLocal(id);
             }
         }
+
+        return true;
     }
 }

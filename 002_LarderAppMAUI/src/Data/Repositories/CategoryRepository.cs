@@ -52,7 +52,7 @@ public class CategoryRepository : ICategoryRepository, ICategoryPullRepository
     {
         await using var context = await _contextFactory.CreateDbContextAsync();
         return await context.Categories
-            .Where(c => c.UserId == userId && c.Id != excludeId)
+            .Where(c => c.UserId == userId && c.Id != excludeId && c.SyncStatus != SyncStatus.PendingDelete)
             .AnyAsync(c => c.Name.ToLower() == name.ToLower());
     }
 

@@ -143,8 +143,15 @@ public partial class SyncTestViewModel : ObservableObject
                 await _webAuthenticator.SignInAsync();
 
             // Drop the cached id so the next test action uses the newly signed-in user rather than
-            // the earlier or local one.
+            // the earlier or local one, and the rows made for another user with it.
             _testUserId = null;
+            if (_category?.UserId != diagnostics.UserId)
+            {
+                _category = null;
+                _inventoryItem = null;
+                _recipeType = null;
+                _recipe = null;
+            }
 
             await RefreshActiveUserDisplayAsync();
 
