@@ -151,7 +151,7 @@ namespace LarderApp.MAUI.Data
         /// Used only by EF Core design-time tooling, such as migrations, with a fixed local SQLite
         /// file.
         /// </summary>
-        public class AppDbContextFactory : Microsoft.EntityFrameworkCore.Design.IDesignTimeDbContextFactory<LarderLocalDbContext>
+        public class LarderLocalDbContextFactory : Microsoft.EntityFrameworkCore.Design.IDesignTimeDbContextFactory<LarderLocalDbContext>
         {
             public LarderLocalDbContext CreateDbContext(string[] args)
             {

@@ -121,14 +121,14 @@ public class SyncOutboxService
             await _recipeRepository.GetAllForUserAsync(activeUserId.Value), activeUserId.Value, "/api/recipes"));
 
         // Order: Create/Update first, then Deletes sent last in reverse order.
-        var creatUpdated = rows.Where(r => r.Operation.Verb != SyncVerb.Delete).ToList();
+        var createsAndUpdates = rows.Where(r => r.Operation.Verb != SyncVerb.Delete).ToList();
         // Reversing the deletes removes recipes before inventory items, recipe types and
         // categories, so a row is never deleted while something sent earlier still points to it.
         var deletes = rows.Where(r => r.Operation.Verb == SyncVerb.Delete).Reverse().ToList();
 
         // The steps after this read each entity's SyncStatus, so they depend on the engine having
         // set Synced on the rows it sent successfully.
-        var result = await _syncEngine.SyncAsync(creatUpdated.Concat(deletes).ToList(), activeUserId.Value);
+        var result = await _syncEngine.SyncAsync(createsAndUpdates.Concat(deletes).ToList(), activeUserId.Value);
 
         // Apply recipe confirmations for recipes now marked SyncStatus.Synced.
         foreach (var row in rows)

@@ -17,7 +17,7 @@ public class SyncApiClient(HttpClient httpClient, ITokenStore tokenStore) : ISyn
     // Only the server's stamp is read from the row it answers with.
     private record ServerStamp(DateTime LastModifiedUtc);
 
-    public async Task<SyncPushResult> PushAsync(SyncOperation operation, CancellationToken Token = default)
+    public async Task<SyncPushResult> PushAsync(SyncOperation operation, CancellationToken token = default)
     {
         var (method, path) = operation.Verb switch
         {
@@ -32,8 +32,8 @@ public class SyncApiClient(HttpClient httpClient, ITokenStore tokenStore) : ISyn
             if (operation.Verb != SyncVerb.Delete)
                 request.Content = new StringContent(operation.JsonPayload, Encoding.UTF8, "application/json");
 
-            using var response = await httpClient.SendAsync(request, Token);
-            var body = await response.Content.ReadAsStringAsync(Token);
+            using var response = await httpClient.SendAsync(request, token);
+            var body = await response.Content.ReadAsStringAsync(token);
 
             if (response.IsSuccessStatusCode)
             {

@@ -12,7 +12,7 @@ public interface ISyncApiClient
     /// <summary>
     /// One operation per call; the result tells success apart from each kind of rejection.
     /// </summary>
-    Task<SyncPushResult> PushAsync(SyncOperation operation, CancellationToken Token = default);
+    Task<SyncPushResult> PushAsync(SyncOperation operation, CancellationToken token = default);
 
     /// <summary>
     /// resourcePath picks which entity's delta changes are fetched.
