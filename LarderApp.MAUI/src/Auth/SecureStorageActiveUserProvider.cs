@@ -33,12 +33,9 @@ public class SecureStorageActiveUserProvider : IActiveUserProvider
     /// </summary>
     public Task SetActiveUserDisplayInfoAsync(string email, string? name)
     {
-        var tasks = new Task[]
-        {
+        return Task.WhenAll(
             SecureStorage.Default.SetAsync(ActiveUserEmailKey, email),
-            SecureStorage.Default.SetAsync(ActiveUserNameKey, name ?? string.Empty)
-        };
-        return Task.WhenAll(tasks);
+            SecureStorage.Default.SetAsync(ActiveUserNameKey, name ?? string.Empty));
     }
 
     public async Task<(string? Email, string? Name)> GetActiveUserDisplayInfoAsync()

@@ -13,7 +13,7 @@ public class SyncTimestampTracker : ISyncTimestampTracker
             var ticks = Preferences.Default.Get(PreferenceKey, 0L);
             // Zero ticks marks "never synced", so a stored value of zero reads back as null rather
             // than year one.
-            return ticks != 0 ? new DateTime(ticks, DateTimeKind.Utc) : (DateTime?)null;
+            return ticks != 0 ? new DateTime(ticks, DateTimeKind.Utc) : null;
         }
     }
 

@@ -14,7 +14,7 @@ public sealed record RecipeListItemViewModel(
     /// P0 scales by 100 and rounds, so 0.756 shows as 76 %.
     /// </summary>
     public string MatchPercentageDisplay => MatchPercentage.ToString("P0");
-    public bool IsPendingSync => SyncStatus != default;
+    public bool IsPendingSync => SyncStatus != SyncStatus.Synced;
 
     public static RecipeListItemViewModel FromAvailability(
         Recipe recipe,

@@ -35,7 +35,7 @@ public partial class RecipeListViewModel : ObservableObject
     [ObservableProperty]
     private string? appliedSearchText;
 
-    /// <summary>Inventory-type filter applied from the filter popup. Null = all types.</summary>
+    /// <summary>Recipe-type filter applied from the filter popup. Null = all types.</summary>
     [ObservableProperty]
     private Guid? appliedTypeId;
     /// <summary>
@@ -185,7 +185,7 @@ public partial class RecipeListViewModel : ObservableObject
     private async Task DeleteRecipeAsync(RecipeListItemViewModel item)
     {
         // Declining the prompt returns before any lookup or delete.
-        var confirmed = await ((Page)Shell.Current).DisplayAlert(
+        var confirmed = await Shell.Current.DisplayAlert(
             "Delete Recipe",
             $"Delete '{item.Name}'?",
             "Delete",
