@@ -23,7 +23,7 @@ public class CategoryService : ICategoryService
     public async Task<IEnumerable<Category>> GetAllForUserAsync(Guid userId)
     {
         var categories = await _repository.GetAllForUserAsync(userId);
-        // Rows marked Deleted are filtered here, after loading, so the repository may still return
+        // Rows marked PendingDelete are filtered here, after loading, so the repository may still return
         // them.
         return categories.Where(c => c.SyncStatus != SyncStatus.PendingDelete);
     }

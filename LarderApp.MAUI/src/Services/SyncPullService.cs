@@ -118,7 +118,7 @@ public class SyncPullService
     }
 
     /// <summary>
-    /// Merges one server collection into local storage. Only rows in Saved state may be overwritten
+    /// Merges one server collection into local storage. Only rows in Synced state may be overwritten
     /// or removed; rows with pending local changes always keep their local copy. Returns false when
     /// the server's collection could not be had, and the merge was skipped.
     /// </summary>
@@ -134,7 +134,7 @@ public class SyncPullService
     {
         var response = await _syncApiClient.PullAsync(resourcePath);
         // A failed call or missing payload leaves local data untouched; treating it as an empty
-        // list would delete every Saved row.
+        // list would delete every Synced row.
         if (!response.Success || response.JsonArrayPayload == null)
         {
             return false;
@@ -158,7 +158,7 @@ public class SyncPullService
             pulledIds.Add(id);
 
             // Equal timestamps keep the local copy; only a strictly newer server time overwrites a
-            // Saved row.
+            // Synced row.
             if (!localSnapshot.TryGetValue(id, out var local))
             {
                 // New on the server: insert.
@@ -179,7 +179,7 @@ public class SyncPullService
         {
             if (snapshot.SyncStatus == LarderApp.Core.Models.SyncStatus.Synced && !pulledIds.Contains(id))
             {
-                // Deleted remotely: remove the Saved row locally.
+                // Deleted remotely: remove the Synced row locally.
                 await deleteLocal(id);
             }
         }

@@ -1,6 +1,6 @@
 namespace LarderApp.MAUI.Sync;
 
-// Outcome of a SyncEngine.SyncNowAsync call: success, conflict and transient-failure counts.
+// Outcome of a SyncEngine.SyncAsync call: success, conflict and transient-failure counts.
 
 public sealed record SyncResult(int SuccessCount, int ConflictCount, int TransientFailureCount)
 {

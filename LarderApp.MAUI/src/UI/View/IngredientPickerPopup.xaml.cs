@@ -1,4 +1,3 @@
-#pragma warning disable CS8784
 using CommunityToolkit.Maui.Views;
 using LarderApp.MAUI.UI.ViewModel;
 
